@@ -66,6 +66,7 @@ public class StreamJobTests
         }
 
         await connectionLost.Task.WaitAsync(TimeSpan.FromSeconds(30));
+        // A fresh channel: the first stream's own teardown may still report into the old one.
         events = Channel.CreateUnbounded<string>();
         using var laterStream = Receive(app.Urls.First(), events);
         await sendStream.InvokeAsync(new Line { Text = "later" });
