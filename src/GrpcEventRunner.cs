@@ -76,6 +76,8 @@ public sealed class GrpcEventRunner<TEvent> : IDisposable
         }
         catch (Exception)
         {
+            // Any other failure, such as a handler's write to a closed stream, also ends the stream.
+            ConnectionLost?.Invoke(this, EventArgs.Empty);
         }
     }
 
@@ -100,9 +102,6 @@ public sealed class GrpcEventRunner<TEvent> : IDisposable
             {
                 await EventAvailable(sender, e);
             }
-        }
-        catch (Exception)
-        {
         }
         finally
         {

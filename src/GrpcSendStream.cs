@@ -49,18 +49,11 @@ public class GrpcSendStream<TStream> : IDisposable
             return false;
         }
 
-        var item = await _messageChannel.Reader.ReadAsync(linkedToken.Token);
-
-        try
-        {
-            // A failing write drops only this message; the loop goes on with the next queued one.
-            await eventRunner.InvokeAsync(this, item, linkedToken.Token);
-        }
-        catch (Exception)
-        {
-            // The current channel would cause the connection be lost
-            // Try to process the others...
-        }
+        // Read only once written, so a message whose write fails ends this connection and stays
+        // first in the queue for the next one.
+        _messageChannel.Reader.TryPeek(out var item);
+        await eventRunner.InvokeAsync(this, item!, linkedToken.Token);
+        _messageChannel.Reader.TryRead(out _);
 
         return true;
     }
