@@ -110,11 +110,11 @@ public class GrpcSendStream<TStream> : IDisposable
 
     public void Dispose()
     {
-        _cancellationTokenSource?.Cancel(true);
+        _cancellationTokenSource.Cancel(true);
         _eventRunner.ConnectionLost -= EventRunnerOnConnectionLost;
         _eventRunner.Exception -= EventRunnerOnException;
         _eventRunner.Dispose();
-        _cancellationTokenSource?.Dispose();
+        _cancellationTokenSource.Dispose();
     }
 
     #endregion
